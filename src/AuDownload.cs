@@ -138,13 +138,13 @@ namespace LANDETRO.Common.AutoUpdate
             context.version_file_name = context.basename + "_current_revision.txt";
             context.full_file_name = context.basename + "_current_version.zip";
             context.full_file_name_inner = context.basename + ".zip";
-            context.local_version_file = context.engine_directory + "\\" + context.version_file_name;
+            context.local_version_file = context.engine_directory + Path.DirectorySeparatorChar + context.version_file_name;
             context.local_version_file_tmp = context.local_version_file + ".tmp";
             context.local_version_file_checked = context.local_version_file + ".checked";
             context.remote_baseurl = context.current_server + context.remotepath;
             context.remote_version_file = context.remotepath + "/" + context.version_file_name;
             context.remote_full_file = context.remotepath + "/" + context.full_file_name;
-            context.local_full_file_tmp = context.engine_directory + "\\" + context.full_file_name;
+            context.local_full_file_tmp = context.engine_directory + Path.DirectorySeparatorChar + context.full_file_name;
 
             Trace.WriteLine("update server: " + context.current_server, CATEGORY);
             Trace.WriteLine("engine_directory: " + context.engine_directory, CATEGORY);
@@ -200,12 +200,12 @@ namespace LANDETRO.Common.AutoUpdate
                 if (context.local_version.version == context.remote_version.version)
                 {
                     context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.EXACTVERSIONMATCH;
-                    context.parm["UPDATEFINALSTATEERROR"] = "";
+                    context.parm["DOWNLOADFINALSTATEERROR"] = "";
                     return true;
                 }
 
                 context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.NOUPDATEREQUIRED;
-                context.parm["UPDATEFINALSTATEERROR"] = "";
+                context.parm["DOWNLOADFINALSTATEERROR"] = "";
 
                 File.Delete(context.local_version_file_checked);
                 File.Move(context.local_version_file_tmp, context.local_version_file_checked);
@@ -238,7 +238,7 @@ namespace LANDETRO.Common.AutoUpdate
                 {
                     Trace.WriteLine("local and remote versions are identical", CATEGORY);
                     context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.EXACTVERSIONMATCH;
-                    context.parm["UPDATEFINALSTATEERROR"] = "";
+                    context.parm["DOWNLOADFINALSTATEERROR"] = "";
                     return true;
                 }
 
@@ -255,7 +255,7 @@ namespace LANDETRO.Common.AutoUpdate
                         return download_full_update(ref context);
                     }
                     context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.EXACTVERSIONMATCH;
-                    context.parm["UPDATEFINALSTATEERROR"] = "";
+                    context.parm["DOWNLOADFINALSTATEERROR"] = "";
                     return true;
                 }
 
@@ -302,7 +302,7 @@ namespace LANDETRO.Common.AutoUpdate
             {
                 Trace.WriteLine("Got patch, apply!", CATEGORY);
 
-                string target_full_file = context.engine_directory + "\\" + context.full_file_name_inner;
+                string target_full_file = context.engine_directory + Path.DirectorySeparatorChar + context.full_file_name_inner;
                 string target_full_file_tmp = target_full_file + ".tmp";
                 string unzip_target_dir = target_full_file + ".unzipped";
 
@@ -401,7 +401,7 @@ namespace LANDETRO.Common.AutoUpdate
             context.parm["AUUPDATEDDIFF"] = true;
 
             context.patch_file_name = context.basename + "_rev" + context.local_version.version + "to" + context.remote_version.version + ".bin";
-            context.local_full_patch_path = context.engine_directory + "\\" + context.patch_file_name;
+            context.local_full_patch_path = context.engine_directory + Path.DirectorySeparatorChar + context.patch_file_name;
             context.local_patches = new System.Collections.Generic.List<string>();
             context.local_patches.Add(context.local_full_patch_path);
             return download_patch_file(ref context);
@@ -420,7 +420,7 @@ namespace LANDETRO.Common.AutoUpdate
             for (uint i = context.local_version.version + 1; (i <= context.remote_version.version) && (success == true); i++)
             {
                 context.patch_file_name = String.Format(context.incrementalupdatespatchtemplate, i);
-                context.local_full_patch_path = context.engine_directory + "\\" + context.patch_file_name;
+                context.local_full_patch_path = context.engine_directory + Path.DirectorySeparatorChar + context.patch_file_name;
                 context.local_patches.Add(context.local_full_patch_path);
                 success = download_patch_file(ref context);
             }
@@ -503,9 +503,9 @@ namespace LANDETRO.Common.AutoUpdate
                 if (UnZip(ref context) == true)
                 {
                     VERSIONINFO new_version = new VERSIONINFO();
-                    string version_file = context.unzip_target_dir + "\\" + context.version_file_name;
-                    string target_full_file = context.engine_directory + "\\" + context.full_file_name_inner;
-                    string downloaded_full_file = context.unzip_target_dir + "\\" + context.full_file_name_inner;
+                    string version_file = context.unzip_target_dir + Path.DirectorySeparatorChar + context.version_file_name;
+                    string target_full_file = context.engine_directory + Path.DirectorySeparatorChar + context.full_file_name_inner;
+                    string downloaded_full_file = context.unzip_target_dir + Path.DirectorySeparatorChar + context.full_file_name_inner;
 
                     Trace.WriteLine("version_file: " + version_file, CATEGORY);
                     Trace.WriteLine("target_full_file: " + target_full_file, CATEGORY);
@@ -520,7 +520,7 @@ namespace LANDETRO.Common.AutoUpdate
                         return false;
                     }
 
-                    File.Copy(version_file, context.engine_directory + "\\" + context.version_file_name, true);
+                    File.Copy(version_file, context.engine_directory + Path.DirectorySeparatorChar + context.version_file_name, true);
                     File.Copy(downloaded_full_file, target_full_file, true);
 
                     context.unzip_source_file = target_full_file;
@@ -1349,6 +1349,7 @@ namespace LANDETRO.Common.AutoUpdate
                     }
                 }
 
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 ZipConstants.DefaultCodePage = 850;
                 zip = new ZipFile(context.unzip_source_file);
 
@@ -1362,7 +1363,7 @@ namespace LANDETRO.Common.AutoUpdate
                     }
                     else
                     {
-                        string target_file = context.unzip_target_dir + "\\" + entry.Name;
+                        string target_file = context.unzip_target_dir + Path.DirectorySeparatorChar + entry.Name;
                         if (IsInsideDirectory(context.unzip_target_dir, target_file) == false)
                         {
                             Trace.WriteLine("error: zip entry outside target directory: " + entry.Name, CATEGORY);
