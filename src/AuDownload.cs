@@ -329,12 +329,6 @@ namespace LANDETRO.Common.AutoUpdate
                     return false;
                 }
 
-                File.Delete(context.local_version_file);
-                File.Move(context.local_version_file_tmp, context.local_version_file);
-
-                File.Delete(context.local_version_file_checked);
-                File.Copy(context.local_version_file, context.local_version_file_checked);
-
                 bool success = true;
 
                 if (context.parm.Contains("DIFFAPPLIEDONARCHIVE") && ((bool)context.parm["DIFFAPPLIEDONARCHIVE"] == true))
@@ -355,6 +349,12 @@ namespace LANDETRO.Common.AutoUpdate
 
                 if (success == true)
                 {
+                    File.Delete(context.local_version_file);
+                    File.Move(context.local_version_file_tmp, context.local_version_file);
+
+                    File.Delete(context.local_version_file_checked);
+                    File.Copy(context.local_version_file, context.local_version_file_checked);
+
                     context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.SUCCESS;
                     context.parm["DOWNLOADFINALUPDATEDIRECTORY"] = unzip_target_dir;
                     context.parm["DOWNLOADFINALSTATEERROR"] = "";
@@ -520,7 +520,6 @@ namespace LANDETRO.Common.AutoUpdate
                         return false;
                     }
 
-                    File.Copy(version_file, context.engine_directory + Path.DirectorySeparatorChar + context.version_file_name, true);
                     File.Copy(downloaded_full_file, target_full_file, true);
 
                     context.unzip_source_file = target_full_file;
@@ -528,6 +527,7 @@ namespace LANDETRO.Common.AutoUpdate
 
                     if (UnZip(ref context) == true)
                     {
+                        File.Copy(version_file, context.engine_directory + Path.DirectorySeparatorChar + context.version_file_name, true);
                         context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.SUCCESS;
                         context.parm["DOWNLOADFINALUPDATEDIRECTORY"] = context.unzip_target_dir;
                         context.parm["DOWNLOADFINALSTATEERROR"] = "";
@@ -651,6 +651,7 @@ namespace LANDETRO.Common.AutoUpdate
                 XmlDocument xml_doc = new XmlDocument();
                 xml_doc.XmlResolver = null;
                 xml_doc.Load(reader);
+                reader.Close();
 
                 XPathDocument doc = new XPathDocument(filename);
                 XPathNavigator nav = doc.CreateNavigator();
@@ -1096,9 +1097,9 @@ namespace LANDETRO.Common.AutoUpdate
                     context.last_modified_last_part = response.LastModified;
 
                     TimeSpan ts = context.last_modified_last_part.Subtract(context.last_modified_first_part);
-                    if (Math.Abs(ts.Hours) > 5)
+                    if (Math.Abs(ts.TotalHours) > 5)
                     {
-                        Trace.WriteLine("time difference too large (" + Math.Abs(ts.Hours) + " hours)", CATEGORY);
+                        Trace.WriteLine("time difference too large (" + Math.Abs(ts.TotalHours) + " hours)", CATEGORY);
                         return false;
                     }
                 }
@@ -1296,8 +1297,8 @@ namespace LANDETRO.Common.AutoUpdate
             {
                 RequestState myRequestState = (RequestState)asynchronousResult.AsyncState;
                 WebRequest myWebRequest = myRequestState.Request;
-                postStream = myWebRequest.EndGetRequestStream(asynchronousResult);
                 e = myRequestState.allDone;
+                postStream = myWebRequest.EndGetRequestStream(asynchronousResult);
 
                 // Convert the string into a byte array.
                 string postData = myRequestState.PostData;

@@ -180,10 +180,16 @@ public class JobTests : IDisposable
         Assert.Equal("version 3", Payload(r));
 
         // older than the oldest patch: a full update
-        Publish(5, oldestpatch: 4);
+        byte[] v5 = Publish(5, oldestpatch: 4);
         r = Run();
         Assert.Equal("False", r["AUUPDATEDDIFF"]);
         Assert.Equal("version 5", Payload(r));
+
+        // a patched archive that fails its MD5 leaves the local version as it was
+        Diff(v5, Publish(6, md5: "AAAAAAAAAAAAAAAAAAAAAA=="), "app_rev5to6.bin");
+        r = Run("MAXTRIES=2");
+        Assert.Equal("FAILED_BACKOFF", r["DOWNLOADFINALSTATE"]);
+        Assert.Contains("version=5", File.ReadAllText(Path.Combine(engine, "app_current_revision.txt")));
     }
 
     [Fact]
@@ -268,6 +274,7 @@ public class JobTests : IDisposable
         Assert.Equal("FAILED_UNZIP", r["DOWNLOADFINALSTATE"]);
         Assert.Equal("Invalid zip entry: ../evil.txt", r["DOWNLOADFINALSTATEERROR"]);
         Assert.False(File.Exists(Path.Combine(engine, "evil.txt")));
+        Assert.False(File.Exists(Path.Combine(engine, "app_current_revision.txt")));
     }
 
     [Fact]
