@@ -51,7 +51,7 @@ namespace LANDETRO.Common.AutoUpdate
             random_number = context.random.Next(context.serverlist.Count);
             number = (Int32)context.serverlist[random_number];
             context.serverlist.RemoveAt(random_number);
-            dis = "http://update" + number.ToString("D3") + ".vendor.example";
+            dis = "https://update" + number.ToString("D3") + ".vendor.example";
             return dis;
         }
 

@@ -91,6 +91,7 @@ public class JobTests : IDisposable
         {
             psi.ArgumentList.Add(s);
         }
+        psi.Environment["SSL_CERT_FILE"] = Path.Combine(dir, "root.crt");
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
         Process p = Process.Start(psi);
@@ -283,8 +284,9 @@ public class JobTests : IDisposable
         Serve(proxyauth: "proxyuser:secret");
         Publish(1);
         Dictionary<string, string> r = Run();
-        Assert.Equal("FAILED_PROTOCOL_ERROR", r["DOWNLOADFINALSTATE"]);
-        Assert.StartsWith("Server response: 407", r["DOWNLOADFINALSTATEERROR"]);
+        // the proxy refuses the tunnel
+        Assert.Equal("FAILED_CONNECT", r["DOWNLOADFINALSTATE"]);
+        Assert.Contains("failed with status code '407'", r["DOWNLOADFINALSTATEERROR"]);
 
         r = Run("PROXYAUTHENABLED=true", "PROXYUSER=proxyuser", "PROXYPW=secret");
         Assert.Equal("SUCCESS", r["DOWNLOADFINALSTATE"]);
