@@ -717,8 +717,8 @@ namespace LANDETRO.Common.AutoUpdate
                 context.prodver = (string)parm["PRODVER"];
                 context.build = (string)parm["BUILD"];
                 context.installID = (string)parm["INSTALLID"];
-                context.content_length = (int)(-1);
-                context.bytes_received_total = (int)(-1);
+                context.content_length = -1;
+                context.bytes_received_total = -1;
             }
             catch (Exception exc)
             {
@@ -951,7 +951,7 @@ namespace LANDETRO.Common.AutoUpdate
                         if (update_downloadcount == true)
                         {
                             long downloadsize = (long)context.parm["AUDOWNLOADSIZE"];
-                            downloadsize += Convert.ToInt64(bytes);
+                            downloadsize += bytes;
                             context.parm["AUDOWNLOADSIZE"] = downloadsize;
                         }
 
@@ -1178,7 +1178,7 @@ namespace LANDETRO.Common.AutoUpdate
                         if (update_downloadcount == true)
                         {
                             long downloadsize = (long)context.parm["AUDOWNLOADSIZE"];
-                            downloadsize += Convert.ToInt64(bytes);
+                            downloadsize += bytes;
                             context.parm["AUDOWNLOADSIZE"] = downloadsize;
                         }
                         
@@ -1269,9 +1269,9 @@ namespace LANDETRO.Common.AutoUpdate
 
                 if (m.Success == true)
                 {
-                    start = Convert.ToInt32((string)m.Groups[1].Value, 10);
-                    end = Convert.ToInt32((string)m.Groups[2].Value, 10);
-                    total = Convert.ToInt32((string)m.Groups[3].Value, 10);
+                    start = Convert.ToInt32(m.Groups[1].Value, 10);
+                    end = Convert.ToInt32(m.Groups[2].Value, 10);
+                    total = Convert.ToInt32(m.Groups[3].Value, 10);
                     return true;
                 }
             }
