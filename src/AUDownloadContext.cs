@@ -98,9 +98,7 @@ namespace LANDETRO.Common.AutoUpdate
 
             // Base64 turns every 3 bytes into 4 characters, rounding up. A 40-byte ciphertext
             // becomes 56 characters, including padding.
-            string base64Enc = Convert.ToBase64String(encResult);
-
-            return base64Enc;
+            return Convert.ToBase64String(encResult);
         }
 
         /// <summary>

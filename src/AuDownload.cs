@@ -46,13 +46,11 @@ namespace LANDETRO.Common.AutoUpdate
         {
             int random_number;
             Int32 number;
-            string dis;
 
             random_number = context.random.Next(context.serverlist.Count);
             number = (Int32)context.serverlist[random_number];
             context.serverlist.RemoveAt(random_number);
-            dis = "https://update" + number.ToString("D3") + ".vendor.example";
-            return dis;
+            return "https://update" + number.ToString("D3") + ".vendor.example";
         }
 
         public void DoWork(Hashtable parm, IAUCoreContext aucore)
@@ -740,10 +738,9 @@ namespace LANDETRO.Common.AutoUpdate
                 return DownloadFilePost2(ref context, update_downloadcount);
             }
             
-            bool more_parts_to_download = false;
             bool success = false;
 
-            while ( more_parts_to_download == false )
+            while (true)
             {                
                 if ( context.download_first_part == true)
                 {
