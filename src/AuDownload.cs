@@ -442,9 +442,9 @@ namespace LANDETRO.Common.AutoUpdate
             LANDETROKey.GFIKEYSTRUCT gfikeyinfo = new LANDETROKey.GFIKEYSTRUCT();
             gfikeyinfo.webMonVer = context.prodcodeexact;
 
-            string postdata = LANDETROKey.GetHashData(gfikeyinfo);
-            if (postdata != "")
-                context.postdata += "&hashData=" + postdata;
+            string hashdata = LANDETROKey.GetHashData(gfikeyinfo);
+            if (hashdata != "")
+                context.postdata += "&hashData=" + hashdata;
 
 
             context.localdownloadpath = context.local_full_patch_path;
@@ -477,9 +477,9 @@ namespace LANDETRO.Common.AutoUpdate
             LANDETROKey.GFIKEYSTRUCT gfikeyinfo = new LANDETROKey.GFIKEYSTRUCT();
             gfikeyinfo.webMonVer = context.prodcodeexact;
 
-            string postdata = LANDETROKey.GetHashData(gfikeyinfo);
-            if (postdata != "")
-                context.postdata += "&hashData=" + postdata;
+            string hashdata = LANDETROKey.GetHashData(gfikeyinfo);
+            if (hashdata != "")
+                context.postdata += "&hashData=" + hashdata;
 
             context.remoteurl = context.current_server + "/license/landetro.key";
             context.localdownloadpath = context.local_full_file_tmp;
@@ -565,9 +565,9 @@ namespace LANDETRO.Common.AutoUpdate
             LANDETROKey.GFIKEYSTRUCT gfikeyinfo = new LANDETROKey.GFIKEYSTRUCT();
             gfikeyinfo.webMonVer = context.prodcodeexact;
 
-            string postdata = LANDETROKey.GetHashData(gfikeyinfo);
-            if (postdata != "")
-                context.postdata += "&hashData=" + postdata;
+            string hashdata = LANDETROKey.GetHashData(gfikeyinfo);
+            if (hashdata != "")
+                context.postdata += "&hashData=" + hashdata;
 
             context.remoteurl = context.current_server + "/license/landetro.key";
 
