@@ -838,11 +838,11 @@ namespace LANDETRO.Common.AutoUpdate
                     Httpreq.AddRange(Convert.ToInt32(context.bytes_received_total));
 
                 Trace.WriteLine("Starting async request", CATEGORY);
-                Httpreq.BeginGetRequestStream(new AsyncCallback(ReadCallback), readState);
+                Httpreq.BeginGetRequestStream(new AsyncCallback(WriteCallback), readState);
                 Trace.WriteLine("async request started, getting response", CATEGORY);
 
 
-                Trace.WriteLine("waiting for ReadCallback to complete", CATEGORY);
+                Trace.WriteLine("waiting for WriteCallback to complete", CATEGORY);
                 context.allDone.WaitOne();
 
 
@@ -1283,9 +1283,9 @@ namespace LANDETRO.Common.AutoUpdate
         }	
 
         // Write the post data to the request stream.
-        static private void ReadCallback(IAsyncResult asynchronousResult)
+        static private void WriteCallback(IAsyncResult asynchronousResult)
         {
-            Trace.WriteLine("ReadCallback()", CATEGORY);
+            Trace.WriteLine("WriteCallback()", CATEGORY);
 
             Stream postStream = null;
             ManualResetEvent e = null;
@@ -1307,7 +1307,7 @@ namespace LANDETRO.Common.AutoUpdate
             }
             catch (Exception exc)
             {
-                Trace.WriteLine("error: ReadCallback exception:" + exc.Message, CATEGORY);
+                Trace.WriteLine("error: WriteCallback exception:" + exc.Message, CATEGORY);
             }
             finally
             {
@@ -1316,7 +1316,7 @@ namespace LANDETRO.Common.AutoUpdate
                 if (e != null)
                     e.Set();  // Allow main thread to continue
             }
-            Trace.WriteLine("ReadCallback() completed", CATEGORY);
+            Trace.WriteLine("WriteCallback() completed", CATEGORY);
         }
 
 
